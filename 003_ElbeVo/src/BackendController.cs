@@ -1302,7 +1302,7 @@ namespace ElbeVo
                 // Set the File Destination
                 // Destination for our setting file. eg. Location.ini
                 string location = Assembly.GetExecutingAssembly().Location;
-                location = location.Substring(0, location.LastIndexOf(@"\")) + @"\Settings.ini";
+                location = Path.Combine(Path.GetDirectoryName(location), "Settings.ini");
 
                 IniFile file = new IniFile(location);
 
@@ -1717,7 +1717,7 @@ namespace ElbeVo
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -1887,7 +1887,7 @@ namespace ElbeVo
         {
             // Get the file we should use to store the data.
             string location = Assembly.GetExecutingAssembly().Location;
-            location = location.Substring(0, location.LastIndexOf(@"\")) + @"\DevicePriorities.xml";
+            location = Path.Combine(Path.GetDirectoryName(location), "DevicePriorities.xml");
 
             if (File.Exists(location))
             {
@@ -1965,7 +1965,7 @@ namespace ElbeVo
             {
                 // Get the file to write to.
                 string location = Assembly.GetExecutingAssembly().Location;
-                location = location.Substring(0, location.LastIndexOf(@"\")) + @"\DevicePriorities.xml";
+                location = Path.Combine(Path.GetDirectoryName(location), "DevicePriorities.xml");
 
                 // Write the file
                 StreamWriter sw = new StreamWriter(new FileStream(location, FileMode.Create));
