@@ -11,7 +11,7 @@ namespace NordaTra
     /// </summary>
     public partial class HSToggle : UserControl
     {
-        protected static DependencyProperty IsHotspotEnabledProperty = DependencyProperty.Register("IsHotspotEnabled", typeof(bool), typeof(HSToggle), new PropertyMetadata(null));
+        protected static DependencyProperty IsHotspotEnabledProperty = DependencyProperty.Register("IsHotspotEnabled", typeof(bool), typeof(HSToggle), new PropertyMetadata(false));
 
         /// <summary>
         /// Gets or sets a value indicating whether hotspot is enabled.
@@ -20,8 +20,6 @@ namespace NordaTra
         {
             get
             {
-                // The metadata default is null, so reading this before any value or binding is set
-                // fails the unboxing cast.
                 return (bool)GetValue(IsHotspotEnabledProperty);
             }
 

@@ -177,7 +177,7 @@ namespace NordaTra
                 s.GenerateNewKeyDaily = false;
                 s.GenerateNewKeyWeekly = false;
                 s.GenerateNewKeyMonthly = true;
-                s.GenerateNewKeyOnStartup = true;
+                s.GenerateNewKeyOnStartup = false;
             }
             else if (GenerateChooser.SelectedIndex == 5)
             {
@@ -423,7 +423,7 @@ namespace NordaTra
                 s.GuestAccess = Convert.ToBoolean(ini.IniReadValue("settings", "GuestAccess"));
                 s.AllowInternetAccess = Convert.ToBoolean(ini.IniReadValue("settings", "AllowInternetAccess"));
                 s.AutoStartHotspot = Convert.ToBoolean(ini.IniReadValue("settings", "AutoStartHotspot"));
-                s.OnlyWithInternetAccess = Convert.ToBoolean(ini.IniReadValue("settings", "OnlyWithInternetAccess"));
+                s.OnlyWithInternetAccess = Convert.ToBoolean(ini.IniReadValue("settings", "OnlyWithInternetAcess"));
                 s.AutoConfigMode = Convert.ToBoolean(ini.IniReadValue("settings", "AutoConfigMode"));
 
                 s.KeyLastGenerated = Convert.ToDateTime(ini.IniReadValue("settings", "KeyLastGenerated"));
@@ -1905,7 +1905,7 @@ namespace NordaTra
         #region Connection_Priorities(4)
 
         /// <summary>
-        /// Merges saved priorities with any current adapter whose name contains "virtual". New ones
+        /// Merges saved priorities with every current adapter except the virtual ones. New ones
         /// are numbered from 1 in discovery order, and ResolvePriorities then settles the final
         /// order.
         /// </summary>
@@ -1915,7 +1915,7 @@ namespace NordaTra
             int count = 1;
             foreach (SharableConnection conn in Hotspot.GetConnections())
             {
-                if (conn.DeviceName.ToLower().Contains("virtual"))
+                if (!conn.DeviceName.ToLower().Contains("virtual"))
                 {
                     PriorityConnection connection = new PriorityConnection(conn, count++);
                     connection.Exclude = false;

@@ -126,7 +126,7 @@ namespace DorneRix
 				rval.GenerateNewKeyDaily = false;
 				rval.GenerateNewKeyWeekly = false;
 				rval.GenerateNewKeyMonthly = true;
-				rval.GenerateNewKeyOnStartup = true;
+				rval.GenerateNewKeyOnStartup = false;
 			}
 			else if (GenerateChooser.SelectedIndex == 5) //Startup
 			{

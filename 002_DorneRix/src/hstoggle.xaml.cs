@@ -8,7 +8,7 @@ namespace DorneRix
     {
         protected static DependencyProperty IsHotspotEnabledProperty =
          DependencyProperty.Register("IsHotspotEnabled", typeof(Boolean), typeof(HSToggle),
-         new PropertyMetadata(null));
+         new PropertyMetadata(false));
 
         public bool IsHotspotEnabled
         {
