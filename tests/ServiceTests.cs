@@ -61,6 +61,7 @@ namespace Tests
                 settings.Key = "NewKey123";
                 settings.GenerateNewKeyDaily = true;
                 settings.DailyGenTime = new TimeSpan(18, 30, 0);
+                settings.KeyLastGenerated = DateTime.Now;
                 Assert.True(ServiceCommunicator.SetSettings(settings));
 
                 IniFile ini = new IniFile(service.SettingsFile);
@@ -178,6 +179,7 @@ namespace Tests
                 service.Stop();
                 Assert.Null(ServiceCommunicator.GetSettings().SSID);
                 Assert.False(ServiceCommunicator.Stop());
+                Assert.Empty(ServiceCommunicator.GetPriorities());
             }
         }
 
