@@ -37,12 +37,13 @@ namespace Tests
         [Fact]
         public void GetSettings()
         {
-            using (new RunningService("SSID", "Cafe", "MaxPeers", "3", "WeeklyGenDay", "Friday"))
+            using (new RunningService("SSID", "Cafe", "MaxPeers", "3", "WeeklyGenDay", "Friday", "OnlyWithInternetAcess", "True"))
             {
                 GarralorWiFiHotspotSettings settings = ServiceCommunicator.GetSettings();
                 Assert.Equal("Cafe", settings.SSID);
                 Assert.Equal(3, settings.MaxPeers);
                 Assert.Equal(DayOfWeek.Friday, settings.WeeklyGenDay);
+                Assert.True(settings.OnlyWithInternetAccess);
                 Assert.False(settings.IsStarted);
                 Assert.Contains("Virtual", settings.HostingDevice.DeviceName);
                 Assert.NotEmpty(settings.SharableConnections);
