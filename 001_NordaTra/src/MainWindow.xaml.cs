@@ -391,6 +391,7 @@ namespace NordaTra
                 ini.IniWriteValue("settings", "WiFiKey", settings.Key);
                 ini.IniWriteValue("settings", "OnlyWithInternetAcess", settings.OnlyWithInternetAccess.ToString());
                 ini.IniWriteValue("settings", "AutoConfigMode", settings.AutoConfigMode.ToString());
+                ini.IniWriteValue("settings", "UsePriorities", settings.UsePriorities.ToString());
             }
             catch
             {
@@ -425,6 +426,7 @@ namespace NordaTra
                 s.AutoStartHotspot = Convert.ToBoolean(ini.IniReadValue("settings", "AutoStartHotspot"));
                 s.OnlyWithInternetAccess = Convert.ToBoolean(ini.IniReadValue("settings", "OnlyWithInternetAcess"));
                 s.AutoConfigMode = Convert.ToBoolean(ini.IniReadValue("settings", "AutoConfigMode"));
+                s.UsePriorities = Convert.ToBoolean(ini.IniReadValue("settings", "UsePriorities"));
 
                 s.KeyLastGenerated = Convert.ToDateTime(ini.IniReadValue("settings", "KeyLastGenerated"));
                 s.MaxPeers = Convert.ToInt32(ini.IniReadValue("settings", "MaxPeers"));
@@ -434,8 +436,6 @@ namespace NordaTra
                 s.WeeklyGenTime = TimeSpan.Parse(ini.IniReadValue("settings", "WeeklyGenTime"));
                 s.DailyGenTime = TimeSpan.Parse(ini.IniReadValue("settings", "DailyGenTime"));
 
-                // UsePriorities is not read from the file, so this branch depends on the settings
-                // type's default.
                 if (s.UsePriorities)
                 {
                     s.ConnectedDevice = new SharableConnection()
