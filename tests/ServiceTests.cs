@@ -35,6 +35,16 @@ namespace Tests
         }
 
         [Fact]
+        public void StartSharesTheFirstConnectionWhenTheSavedOneIsGone()
+        {
+            using (new RunningService("AllowInternetAccess", "True", "ConnectedDevice", Guid.NewGuid().ToString()))
+            {
+                Assert.True(ServiceCommunicator.Start(ServiceCommunicator.GetSettings()));
+                Assert.Equal(ServiceCommunicator.GetSettings().SharableConnections[0].Guid, ServiceCommunicator.GetSettings().ConnectedDevice.Guid);
+            }
+        }
+
+        [Fact]
         public void GetSettings()
         {
             using (new RunningService("SSID", "Cafe", "MaxPeers", "3", "WeeklyGenDay", "Friday", "OnlyWithInternetAcess", "True"))
@@ -81,13 +91,14 @@ namespace Tests
         [Fact]
         public void GenerateKeyNow()
         {
-            using (new RunningService())
+            using (RunningService service = new RunningService())
             {
                 string old = ServiceCommunicator.GetSettings().Key;
                 Assert.True(ServiceCommunicator.GenerateKeyNow());
                 string key = ServiceCommunicator.GetSettings().Key;
                 Assert.Equal(8, key.Length);
                 Assert.NotEqual(old, key);
+                Assert.Equal(key, new IniFile(service.SettingsFile).IniReadValue("settings", "WiFiKey"));
             }
         }
 

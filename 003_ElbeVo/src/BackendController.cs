@@ -495,7 +495,7 @@ namespace ElbeVo
                             // If the connection stored is not a null guid.
                             if (Settings.ConnectedDevice != Guid.Empty)
                             {
-                                connection = IcsHost.GetSharableConnections().Where(dev => dev.Guid == Settings.ConnectedDevice).First();
+                                connection = IcsHost.GetSharableConnections().Where(dev => dev.Guid == Settings.ConnectedDevice).FirstOrDefault();
                             }
                             else
                             {
@@ -516,7 +516,7 @@ namespace ElbeVo
                         }
 
                         // If there is no matching connection.
-                        if (connection.Guid == Guid.Empty)
+                        if (connection == null || connection.Guid == Guid.Empty)
                         {
                             connection = IcsHost.GetSharableConnections().FirstOrDefault();
                         }
@@ -746,7 +746,7 @@ namespace ElbeVo
                             // If the connection stored is not a null guid.
                             if (Settings.ConnectedDevice != Guid.Empty)
                             {
-                                connection = IcsHost.GetSharableConnections().Where(dev => dev.Guid == Settings.ConnectedDevice).First();
+                                connection = IcsHost.GetSharableConnections().Where(dev => dev.Guid == Settings.ConnectedDevice).FirstOrDefault();
                             }
                             else
                             {
@@ -767,7 +767,7 @@ namespace ElbeVo
                         }
 
                         // If there is no matching connection.
-                        if (connection.Guid == Guid.Empty)
+                        if (connection == null || connection.Guid == Guid.Empty)
                         {
                             connection = IcsHost.GetSharableConnections().FirstOrDefault();
                         }
@@ -1029,9 +1029,15 @@ namespace ElbeVo
             // If the password can be set.
             if (IcsHost.SetPassword(newKey))
             {
-                // Store the Key.
-                Settings.WiFiKey = newKey;
-                Settings.KeyLastGenerated = DateTime.Now;
+                lock (Settings)
+                {
+                    // Store the Key.
+                    Settings.WiFiKey = newKey;
+                    Settings.KeyLastGenerated = DateTime.Now;
+
+                    // Save the settings.
+                    WriteSettings();
+                }
 
                 // Return the XML element to show that it was a success.
                 XElement successfullStopResult = new XElement("result", true);
@@ -1426,6 +1432,7 @@ namespace ElbeVo
             Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             String fileLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NordaTra.exe");
             rk.SetValue("GarralorWiFiHotspot3G4GMode", fileLocation);
+            rk.Close();
         }
 
         // Remove the 3G/4G mode program from running at logon.
@@ -1437,6 +1444,8 @@ namespace ElbeVo
             {
                 rk.DeleteValue("GarralorWiFiHotspot3G4GMode");
             }
+
+            rk.Close();
         }
 
         // Check if the reg key has a child with a certain name.
@@ -1798,7 +1807,7 @@ namespace ElbeVo
             try
             {
                 // Our ping to test the routes.
-                System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
+                using System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
 
                 // Send and Receive options.
                 System.Net.NetworkInformation.PingOptions options = new System.Net.NetworkInformation.PingOptions(ttl, true);
