@@ -11,7 +11,7 @@ namespace NordaTra
     /// </summary>
     public partial class HSToggle : UserControl
     {
-        protected static DependencyProperty IsHotspotEnabledProperty = DependencyProperty.Register("IsHotspotEnabled", typeof(bool), typeof(HSToggle), new PropertyMetadata(false));
+        protected static DependencyProperty IsHotspotEnabledProperty = DependencyProperty.Register("IsHotspotEnabled", typeof(bool), typeof(HSToggle), new PropertyMetadata(false, IsHotspotEnabledChanged));
 
         /// <summary>
         /// Gets or sets a value indicating whether hotspot is enabled.
@@ -26,20 +26,24 @@ namespace NordaTra
             set
             {
                 SetValue(IsHotspotEnabledProperty, value);
-                // The images and caption change only through this setter; a value arriving from
-                // the binding or animation bypasses it and leaves them stale.
-                if (value)
-                {
-                    ToggleButton.Content = "Disable";
-                    On.Visibility = System.Windows.Visibility.Visible;
-                    Off.Visibility = System.Windows.Visibility.Hidden;
-                }
-                else
-                {
-                    ToggleButton.Content = "Enable";
-                    On.Visibility = System.Windows.Visibility.Hidden;
-                    Off.Visibility = System.Windows.Visibility.Visible;
-                }
+            }
+        }
+
+        // The images and caption follow every change, whether it comes from the setter or the binding.
+        private static void IsHotspotEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            HSToggle toggle = (HSToggle)d;
+            if ((bool)e.NewValue)
+            {
+                toggle.ToggleButton.Content = "Disable";
+                toggle.On.Visibility = System.Windows.Visibility.Visible;
+                toggle.Off.Visibility = System.Windows.Visibility.Hidden;
+            }
+            else
+            {
+                toggle.ToggleButton.Content = "Enable";
+                toggle.On.Visibility = System.Windows.Visibility.Hidden;
+                toggle.Off.Visibility = System.Windows.Visibility.Visible;
             }
         }
 

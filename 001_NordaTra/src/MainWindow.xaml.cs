@@ -194,7 +194,7 @@ namespace NordaTra
             int hrs = int.Parse( DailyTimeVal.Text.Substring(0, 2));
             int min = int.Parse(DailyTimeVal.Text.Substring(3));
 
-            if ((bool)DailyPM.IsChecked)
+            if ((bool)DailyPM.IsChecked && hrs != 12)
                 hrs = hrs + 12;
 
             s.DailyGenTime = new TimeSpan(hrs, min, 0);
@@ -202,7 +202,7 @@ namespace NordaTra
             hrs = int.Parse( WeekTimeVal.Text.Substring(0, 2));
             min = int.Parse(WeekTimeVal.Text.Substring(3));
 
-            if ((bool)WeekPM.IsChecked)
+            if ((bool)WeekPM.IsChecked && hrs != 12)
                 hrs = hrs + 12;
 
             s.WeeklyGenTime = new TimeSpan(hrs, min, 0);
@@ -247,9 +247,9 @@ namespace NordaTra
             // Comparisons are between the current settings (lowercase) and the new ones
             // (uppercase) and must run before settings is replaced below.
             if (Hotspot.IsStarted() && 
-                    (Settings.SSID != settings.SSID || settings.ConnectedDevice == null 
-                    && (Settings.ConnectedDevice != null) 
-                    || settings.ConnectedDevice.Guid != Settings.ConnectedDevice.Guid
+                    (Settings.SSID != settings.SSID
+                    || (settings.ConnectedDevice == null) != (Settings.ConnectedDevice == null)
+                    || settings.ConnectedDevice != null && settings.ConnectedDevice.Guid != Settings.ConnectedDevice.Guid
                     || settings.AllowInternetAccess != Settings.AllowInternetAccess))
             {
                 Stop();
@@ -982,9 +982,9 @@ namespace NordaTra
             {
                 if (!ShareChoose.Items.Contains(sc.DeviceName))
                 {
-                    // New devices go just before the last item, which keeps "Prioritize Shared
-                    // Connections" at the end.
-                    int insertLocation = ShareChoose.Items.Count -1;
+                    // New devices go just before "Prioritize Shared Connections", which keeps it at
+                    // the end; without it they go at the end.
+                    int insertLocation = ShareChoose.Items.Contains("Prioritize Shared Connections") ? ShareChoose.Items.Count - 1 : ShareChoose.Items.Count;
                     ShareChoose.Items.Insert(insertLocation, sc.DeviceName);
                     if (conn != null && sc.Guid == conn.Guid)
                     {
@@ -1047,6 +1047,7 @@ namespace NordaTra
                     MoreIPtxt.Text = (string)reg.GetValue("ScopeAddress");
                 else
                     MoreIPtxt.Text = (string)reg.GetValue("StandaloneDhcpAddress");
+                reg.Close();
             }
             else
                 MoreIPtxt.Text = "Not Running";
@@ -1199,7 +1200,7 @@ namespace NordaTra
 
             try
             {
-                string location = Environment.CurrentDirectory;
+                string location = AppDomain.CurrentDomain.BaseDirectory;
                 string path = Path.Combine(location, "Settings.ini");
                 IniFile ini = new IniFile(path);
                 title = new StringBuilder(ini.IniReadValue("Branding", "Title")).ToString();
@@ -1646,7 +1647,7 @@ namespace NordaTra
                 for (int i = 0; i < 8; i++)
                 {
                     indexGen.GetBytes(buffer);
-                    return_ += readable[(int)(BitConverter.ToUInt32(buffer, 0) % 61)];
+                    return_ += readable[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)readable.Length)];
                 }
             }
             return return_;
@@ -1722,6 +1723,9 @@ namespace NordaTra
         #region ICS_Management(6)
         private void StartInternetConnectionChecking()
         {
+            // A checker that is still running, such as the one that restarts the hotspot, is
+            // replaced and not left beside the new one.
+            StopInternetConnectionChecking();
             ICSChecker = new Thread(CheckInternetConnection);
             ICSChecker.Start();
         }
@@ -1939,7 +1943,7 @@ namespace NordaTra
                         new SortedPriorityConnectionSet(new PriorityConnectionComparator());
                     // Any parse error in the file gives an empty set rather than an exception.
                     FileStream file = new FileStream(priPath, FileMode.Open);
-                    StreamReader reader = new StreamReader(file);
+                    using StreamReader reader = new StreamReader(file);
                     XDocument doc = XDocument.Parse(reader.ReadToEnd());
                     reader.Close();
 

@@ -107,10 +107,13 @@ namespace NordaTra
                 components.Dispose();
             }
 
-            // These two are disposed even when disposing is false, and they are also owned by
-            // components, so they can be disposed twice.
-            notifyIcon1.Dispose();
-            contextMenuStrip1.Dispose();
+            // These two are disposed only when disposing is true: on the finalizer thread they may
+            // already be finalized. They are also owned by components, so they can be disposed twice.
+            if (disposing)
+            {
+                notifyIcon1.Dispose();
+                contextMenuStrip1.Dispose();
+            }
 
             base.Dispose(disposing);
         }

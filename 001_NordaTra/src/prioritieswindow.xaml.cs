@@ -135,7 +135,7 @@ namespace NordaTra
             for (int i = 0; i < PriorityList.Items.Count; i++)
             {
                 itemAtIndex = GetListViewItemAtIndex(i);
-                if (IsMouseOverItem(itemAtIndex, getPosition))
+                if (itemAtIndex != null && IsMouseOverItem(itemAtIndex, getPosition))
                     return i;
             }
             return -1;

@@ -44,9 +44,9 @@ namespace NordaTra
                 {
                     int h = int.Parse(hour);
                     int m = int.Parse(min);
-                    // An hour of 24 is let through, so "24:30" yields a TimeSpan of one day and
-                    // thirty minutes, not a time within a single day.
-                    if (h <= 24 && m < 60)
+                    // An hour of 24 is let through only as "24:00", a TimeSpan of one day; "24:30"
+                    // is not a time within a single day and fails.
+                    if ((h < 24 || h == 24 && m == 0) && m < 60)
                     {
                         Time = new TimeSpan(h, m, 0);
                         return true;
@@ -75,7 +75,7 @@ namespace NordaTra
                         string min = time.Substring(2);
                         int h = int.Parse(hour);
                         int m = int.Parse(min);
-                        if (h <= 24 && m < 60)
+                        if ((h < 24 || h == 24 && m == 0) && m < 60)
                         {
                             Time = new TimeSpan(h, m, 0);
                             return true;

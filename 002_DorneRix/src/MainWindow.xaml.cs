@@ -140,10 +140,11 @@ namespace DorneRix
 			// converts directly.
 			rval.WeeklyGenDay = (DayOfWeek)WDayChooser.SelectedIndex;
 			// The text is read as "HH:MM": the first two characters are the hour and everything
-			// after the colon is the minute. A PM time adds 12, so "03:30" with PM gives 15:30.
+			// after the colon is the minute. A PM time adds 12, so "03:30" with PM gives 15:30, and
+			// "12:15" with PM stays 12:15.
 			int hour = int.Parse(DailyTimeVal.Text.Substring(0, 2));
 			int min = int.Parse(DailyTimeVal.Text.Substring(3));
-			if ((bool)DailyPM.IsChecked)
+			if ((bool)DailyPM.IsChecked && hour != 12)
 			{
 				hour += 12;
 			}
@@ -152,7 +153,7 @@ namespace DorneRix
 			// Same layout as the daily time. For example, "11:05" with PM gives 23:05.
 			hour = int.Parse(WeekTimeVal.Text.Substring(0, 2));
 			min = int.Parse(WeekTimeVal.Text.Substring(3));
-			if ((bool)WeekPM.IsChecked)
+			if ((bool)WeekPM.IsChecked && hour != 12)
 			{
 				hour += 12;
 			}
@@ -235,6 +236,16 @@ namespace DorneRix
 				{
 					errorStr += "A day and a time must be entered to auto-generate keys weekly." + Environment.NewLine;
 				}
+			}
+			// GatherSettings reads both times as "HH:MM", so each must parse in that form.
+			int value;
+			if (DailyTimeVal.Text.Length < 3 || DailyTimeVal.Text[2] != ':' || !int.TryParse(DailyTimeVal.Text.Substring(0, 2), out value) || !int.TryParse(DailyTimeVal.Text.Substring(3), out value))
+			{
+				errorStr += "The daily auto generate time is not in a correct format." + Environment.NewLine;
+			}
+			if (WeekTimeVal.Text.Length < 3 || WeekTimeVal.Text[2] != ':' || !int.TryParse(WeekTimeVal.Text.Substring(0, 2), out value) || !int.TryParse(WeekTimeVal.Text.Substring(3), out value))
+			{
+				errorStr += "The weekly auto generate time is not in a correct format." + Environment.NewLine;
 			}
 			if (!string.IsNullOrEmpty(errorStr))
 			{
@@ -575,9 +586,9 @@ namespace DorneRix
 			{
 				if (!ShareChoose.Items.Contains(newConn.DeviceName))
 				{
-					// New devices are inserted before the last item, which keeps the priority
-					// entry last.
-					int pos = ShareChoose.Items.Count - 1;
+					// New devices are inserted before the priority entry, which keeps it last;
+					// without it they go at the end.
+					int pos = ShareChoose.Items.Contains("Prioritize Shared Connections") ? ShareChoose.Items.Count - 1 : ShareChoose.Items.Count;
 					ShareChoose.Items.Insert(pos, newConn.DeviceName);
 				}
                 if (conn != null && newConn.Guid == conn.Guid && !settings.UsePriorities) //Set it to be selected if it was sharing before
@@ -661,6 +672,7 @@ namespace DorneRix
 				{
 					MoreIPtxt.Text = (string)key.GetValue("StandaloneDhcpAddress");
 				}
+				key.Close();
 			}
 			else
 			{
@@ -807,7 +819,7 @@ namespace DorneRix
 			{
 				// Branding is optional. Any read or parse error leaves the default title and no
 				// banner.
-				IniFile ini = new IniFile(System.IO.Path.Combine(Environment.CurrentDirectory, "Settings.ini"));
+				IniFile ini = new IniFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.ini"));
 				title = new StringBuilder(ini.IniReadValue("Branding", "Title")).ToString();
 				path = new StringBuilder(ini.IniReadValue("Branding", "Branding")).ToString();
 				changebrand = bool.Parse(ini.IniReadValue("Branding", "ChangeBranding"));

@@ -131,9 +131,9 @@ namespace DorneRix
             for (int i = 0; i < PriorityList.Items.Count; i++)
             {
                 // Rows scrolled out of view may have no container under virtualization, giving
-                // null here.
+                // null here; such a row is skipped.
                 ListViewItem lvi = GetListViewItemAtIndex(i);
-                if (IsMouseOverItem(lvi, getPosition))
+                if (lvi != null && IsMouseOverItem(lvi, getPosition))
                 {
                     return i;
                 }

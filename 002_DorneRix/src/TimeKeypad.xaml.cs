@@ -35,8 +35,8 @@ namespace DorneRix
                 {
                     int hi = int.Parse(h), mi = int.Parse(m);
                     // Hours up to 24 inclusive pass, so "24:00" gives a TimeSpan of one full day
-                    // rather than midnight.
-                    if (hi <= 24 && mi < 60)
+                    // rather than midnight; later times in hour 24 fail.
+                    if ((hi < 24 || hi == 24 && mi == 0) && mi < 60)
                     {
                         Time = new TimeSpan(hi, mi, 0);
                         return true;
@@ -58,7 +58,7 @@ namespace DorneRix
                         string m = time.Substring(2);
                         int hi = int.Parse(h), mi = int.Parse(m);
 
-                        if (hi <= 24 && mi < 60)
+                        if ((hi < 24 || hi == 24 && mi == 0) && mi < 60)
                         {
                             Time = new TimeSpan(hi, mi, 0);
                             return true;

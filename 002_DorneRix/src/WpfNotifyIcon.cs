@@ -98,9 +98,12 @@ namespace DorneRix
             {
                 components.Dispose();
             }
-            // The icon and menu are disposed whether or not disposing is true.
-            notifyIcon1.Dispose();
-            contextMenuStrip1.Dispose();
+            // The icon and menu are disposed only when disposing is true, never on the finalizer thread.
+            if (disposing)
+            {
+                notifyIcon1.Dispose();
+                contextMenuStrip1.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -8,28 +8,30 @@ namespace DorneRix
     {
         protected static DependencyProperty IsHotspotEnabledProperty =
          DependencyProperty.Register("IsHotspotEnabled", typeof(Boolean), typeof(HSToggle),
-         new PropertyMetadata(false));
+         new PropertyMetadata(false, IsHotspotEnabledChanged));
 
         public bool IsHotspotEnabled
         {
             get { return ((bool)GetValue(IsHotspotEnabledProperty)); }
-            set
+            set { SetValue(IsHotspotEnabledProperty, value); }
+        }
+
+        private static void IsHotspotEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            HSToggle toggle = (HSToggle)d;
+            // The button text and the two images are always set together, whether the value comes
+            // from the setter or the binding. True shows On with "Disable"; false shows Off with "Enable".
+            if((bool)e.NewValue == true)
             {
-                SetValue(IsHotspotEnabledProperty, value);
-                // The button text and the two images are always set together. True shows On with
-                // "Disable"; false shows Off with "Enable".
-                if(value == true)
-                {
-                    this.ToggleButton.Content = "Disable";
-                    this.On.Visibility = Visibility.Visible;
-                    this.Off.Visibility = Visibility.Hidden;
-                }
-                else
-                {
-                    this.ToggleButton.Content = "Enable";
-                    this.On.Visibility = Visibility.Hidden;
-                    this.Off.Visibility = Visibility.Visible;
-                }
+                toggle.ToggleButton.Content = "Disable";
+                toggle.On.Visibility = Visibility.Visible;
+                toggle.Off.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                toggle.ToggleButton.Content = "Enable";
+                toggle.On.Visibility = Visibility.Hidden;
+                toggle.Off.Visibility = Visibility.Visible;
             }
         }
 
@@ -39,8 +41,8 @@ namespace DorneRix
             System.Windows.Data.Binding binding = new System.Windows.Data.Binding("IsHotspotEnabled");
             binding.Mode = System.Windows.Data.BindingMode.TwoWay;
             // The binding reads "IsHotspotEnabled" from this control's DataContext, and two-way
-            // mode sends changes back to it. WPF bindings write through SetValue directly, so
-            // updates from the binding do not run the CLR setter's visual changes.
+            // mode sends changes back to it. Updates from the binding reach the visuals through
+            // the property's change callback.
             this.SetBinding(IsHotspotEnabledProperty, binding);
         }
 
