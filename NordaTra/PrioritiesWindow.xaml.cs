@@ -10,7 +10,7 @@ using BERFAC;
 namespace NordaTra
 {
     /// <summary>
-    /// Interaction logic for prioritieswindow.xaml
+    /// Interaction logic for PrioritiesWindow.xaml
     /// </summary>
     public partial class PrioritiesWindow : Window
     {

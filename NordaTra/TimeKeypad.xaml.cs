@@ -6,7 +6,7 @@ using System.Windows.Input;
 namespace NordaTra
 {
     /// <summary>
-    /// Interaction logic for timekeypad.xaml
+    /// Interaction logic for TimeKeypad.xaml
     /// </summary>
     public partial class TimeKeypad : Window
     {
