@@ -46,44 +46,13 @@ namespace DorneRix
             this.SetBinding(IsHotspotEnabledProperty, binding);
         }
 
-        private event EventHandler _event;
-        public event EventHandler Click
-        {
-            add
-            {
-                EventHandler handler = _event;
-                EventHandler prevHandler;
-                // This is a lock-free add. If another thread replaced _event between the read and
-                // the swap, the loop retries with the newer list, so no concurrent subscription is
-                // lost.
-                do
-                {
-                    prevHandler = handler;
-                    EventHandler newHandler = (EventHandler)Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _event, newHandler, prevHandler);
-                } while (handler != prevHandler);
-            }
-
-            remove
-            {
-                EventHandler handler = _event;
-                EventHandler prevHandler;
-                // This is the same retry loop as add. Removing a handler that is not subscribed
-                // leaves the list unchanged.
-                do
-                {
-                    prevHandler = handler;
-                    EventHandler newHandler = (EventHandler)Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _event, newHandler, prevHandler);
-                } while (handler != prevHandler);
-            }
-        }
+        public event EventHandler Click;
 
         private void ToggleButton_Click(object sender, RoutedEventArgs e)
         {
             // The sender is the inner button, not this control. When nothing is subscribed, the
             // click is ignored.
-            if (_event != null) _event(sender, EventArgs.Empty);
+            if (Click != null) Click(sender, EventArgs.Empty);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -820,8 +819,8 @@ namespace DorneRix
 				// Branding is optional. Any read or parse error leaves the default title and no
 				// banner.
 				IniFile ini = new IniFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.ini"));
-				title = new StringBuilder(ini.IniReadValue("Branding", "Title")).ToString();
-				path = new StringBuilder(ini.IniReadValue("Branding", "Branding")).ToString();
+				title = ini.IniReadValue("Branding", "Title");
+				path = ini.IniReadValue("Branding", "Branding");
 				changebrand = bool.Parse(ini.IniReadValue("Branding", "ChangeBranding"));
 			}
 			catch { }

@@ -211,61 +211,61 @@ namespace NordaTra
         }
 
         //Saves the settings
-        private void SaveSettings(GarralorWiFiHotspotSettings Settings)
+        private void SaveSettings(GarralorWiFiHotspotSettings newSettings)
         {
             // Key generation is stopped only on a change from some timed schedule to none, and
             // started only on a change from none to some. Switching between two schedules keeps
             // the running thread, which reads settings again on each pass.
             if ((settings.GenerateNewKeyHourly || settings.GenerateNewKeyDaily || settings.GenerateNewKeyWeekly
-                    || settings.GenerateNewKeyMonthly) && !(Settings.GenerateNewKeyHourly
-                    || Settings.GenerateNewKeyDaily || Settings.GenerateNewKeyWeekly
-                    || Settings.GenerateNewKeyMonthly))
+                    || settings.GenerateNewKeyMonthly) && !(newSettings.GenerateNewKeyHourly
+                    || newSettings.GenerateNewKeyDaily || newSettings.GenerateNewKeyWeekly
+                    || newSettings.GenerateNewKeyMonthly))
                 StopKeyGeneration();
 
             if (!(settings.GenerateNewKeyHourly || settings.GenerateNewKeyDaily || settings.GenerateNewKeyWeekly
-                    || settings.GenerateNewKeyMonthly) && (Settings.GenerateNewKeyHourly || Settings.GenerateNewKeyDaily
-                    || Settings.GenerateNewKeyWeekly || Settings.GenerateNewKeyMonthly))
+                    || settings.GenerateNewKeyMonthly) && (newSettings.GenerateNewKeyHourly || newSettings.GenerateNewKeyDaily
+                    || newSettings.GenerateNewKeyWeekly || newSettings.GenerateNewKeyMonthly))
                 StartKeyGeneration();
 
 
             // Checking starts only when internet access was allowed before and stays allowed, and
             // "only with internet access" is newly turned on. Checking for a freshly started
             // hotspot begins in ToggleEnableHotspot instead.
-            if (settings.AllowInternetAccess && Settings.AllowInternetAccess &&
-                    !settings.OnlyWithInternetAccess && (bool)Settings.OnlyWithInternetAccess)
+            if (settings.AllowInternetAccess && newSettings.AllowInternetAccess &&
+                    !settings.OnlyWithInternetAccess && newSettings.OnlyWithInternetAccess)
                 StartInternetConnectionChecking();
 
-            if(!Settings.AllowInternetAccess || 
-                (settings.OnlyWithInternetAccess && !(bool)Settings.OnlyWithInternetAccess))
+            if(!newSettings.AllowInternetAccess || 
+                (settings.OnlyWithInternetAccess && !newSettings.OnlyWithInternetAccess))
                 StopInternetConnectionChecking();
 
             // A new key is pushed to the hotspot straight away. A changed SSID, shared device or
             // access setting needs the full stop and restart below.
-            if (settings.Key != Settings.Key)
-                Hotspot.SetPassword(Settings.Key);
+            if (settings.Key != newSettings.Key)
+                Hotspot.SetPassword(newSettings.Key);
 
-            // Comparisons are between the current settings (lowercase) and the new ones
-            // (uppercase) and must run before settings is replaced below.
+            // Comparisons are between the current settings and the new ones and must run before
+            // settings is replaced below.
             if (Hotspot.IsStarted() && 
-                    (Settings.SSID != settings.SSID
-                    || (settings.ConnectedDevice == null) != (Settings.ConnectedDevice == null)
-                    || settings.ConnectedDevice != null && settings.ConnectedDevice.Guid != Settings.ConnectedDevice.Guid
-                    || settings.AllowInternetAccess != Settings.AllowInternetAccess))
+                    (newSettings.SSID != settings.SSID
+                    || (settings.ConnectedDevice == null) != (newSettings.ConnectedDevice == null)
+                    || settings.ConnectedDevice != null && settings.ConnectedDevice.Guid != newSettings.ConnectedDevice.Guid
+                    || settings.AllowInternetAccess != newSettings.AllowInternetAccess))
             {
                 Stop();
-                Start(Settings);
+                Start(newSettings);
             }
                 
 
             // Settings must be replaced before saving, because SaveToFile writes the settings
             // field, not its argument.
-            settings = Settings;
+            settings = newSettings;
              // Clearing 3G/4G mode shuts this application down and launches the controller
              // executable instead. launchNormal must be set before the exit handler reads it.
-             if (!Settings.Is3GMode)
+             if (!newSettings.Is3GMode)
             {
                 launchNormal = true;
-                ExitApplicationButtion_EventHandler(this, EventArgs.Empty);
+                ExitApplicationButton_EventHandler(this, EventArgs.Empty);
             }
             SaveToFile(settings);
         }
@@ -410,9 +410,9 @@ namespace NordaTra
                 IniFile ini = new IniFile(name);
 
                 GarralorWiFiHotspotSettings s = new GarralorWiFiHotspotSettings();
-                s.AdminPin = new StringBuilder(ini.IniReadValue("settings", "AdminPin")).ToString();
-                s.SSID = new StringBuilder(ini.IniReadValue("settings", "SSID")).ToString();
-                s.Key = new StringBuilder(ini.IniReadValue("settings", "WiFiKey")).ToString();
+                s.AdminPin = ini.IniReadValue("settings", "AdminPin");
+                s.SSID = ini.IniReadValue("settings", "SSID");
+                s.Key = ini.IniReadValue("settings", "WiFiKey");
                 s.DebugMode = Convert.ToBoolean(ini.IniReadValue("settings", "DebugMode"));
                 s.Is3GMode = Convert.ToBoolean(ini.IniReadValue("settings", "Is3GMode"));
                 s.DisplayKey = Convert.ToBoolean(ini.IniReadValue("settings", "DisplayKey"));
@@ -447,7 +447,7 @@ namespace NordaTra
                 }
                 else
                 {
-                    String guid = new StringBuilder(ini.IniReadValue("settings", "ConnectedDevice")).ToString();
+                    String guid = ini.IniReadValue("settings", "ConnectedDevice");
                     Guid connectedDevice = new Guid(guid);
                     // An empty Guid means no device was chosen, so the first sharable connection
                     // is used.
@@ -772,7 +772,7 @@ namespace NordaTra
                         if (settings.AllowInternetAccess)
                             return Hotspot.Start(settings.ConnectedDevice, settings.HostingDevice);
                         else
-                            return Hotspot.Start(null, settings.HostingDevice); ;
+                            return Hotspot.Start(null, settings.HostingDevice);
                     }
                 }
                 else return false;
@@ -881,12 +881,12 @@ namespace NordaTra
                     settings.DisplayKey);
                 SetWeekDayTime(settings.WeeklyGenDay, settings.WeeklyGenTime);
                 SetDayAndTime(settings.DailyGenTime);
-                ModeCheck.IsChecked = (bool?)settings.Is3GMode;
-                AutoStart.IsChecked = (bool?)settings.AutoStartHotspot;
-                ManStart.IsChecked = !(bool?)settings.AutoStartHotspot;
-                KeyCheck.IsChecked = (bool?)settings.DisplayKey;
+                ModeCheck.IsChecked = settings.Is3GMode;
+                AutoStart.IsChecked = settings.AutoStartHotspot;
+                ManStart.IsChecked = !settings.AutoStartHotspot;
+                KeyCheck.IsChecked = settings.DisplayKey;
                 SetInternetAccessText(settings.AllowInternetAccess);
-                GuestACheck.IsChecked = (bool?)!settings.GuestAccess;
+                GuestACheck.IsChecked = !settings.GuestAccess;
                 PinBox.Text = settings.AdminPin;
                 if (settings.GenerateNewKeyHourly) GenerateChooser.SelectedIndex = 1;
                 else if (settings.GenerateNewKeyDaily) GenerateChooser.SelectedIndex = 2;
@@ -1175,7 +1175,7 @@ namespace NordaTra
             trayIcon.ContextMenuStrip.Items.Add("&Toggle Hotspot", null,
                 new EventHandler(TrayToggleButton_EventHandler));
             trayIcon.ContextMenuStrip.Items.Add("&Shutdown Hotspot", null, 
-                new EventHandler(ExitApplicationButtion_EventHandler));
+                new EventHandler(ExitApplicationButton_EventHandler));
             
             trayIcon.Show();
         }
@@ -1203,8 +1203,8 @@ namespace NordaTra
                 string location = AppDomain.CurrentDomain.BaseDirectory;
                 string path = Path.Combine(location, "Settings.ini");
                 IniFile ini = new IniFile(path);
-                title = new StringBuilder(ini.IniReadValue("Branding", "Title")).ToString();
-                brand = new StringBuilder(ini.IniReadValue("Branding", "Branding")).ToString();
+                title = ini.IniReadValue("Branding", "Title");
+                brand = ini.IniReadValue("Branding", "Branding");
                 change = Boolean.Parse(ini.IniReadValue("Branding", "ChangeBranding"));
             }
             catch
@@ -1274,7 +1274,7 @@ namespace NordaTra
         }
 
         //Shutsdown the program when the menu icon shutdown is selected
-        private void ExitApplicationButtion_EventHandler(object sender, EventArgs e)
+        private void ExitApplicationButton_EventHandler(object sender, EventArgs e)
         {
             try
             {
@@ -1640,17 +1640,17 @@ namespace NordaTra
         {
             //just to get a more random key
             string readable = RandomizeString(RandomizeString(RandomizeString(this.readable)));
-            string return_ = "";
+            string key = "";
             using (RandomNumberGenerator indexGen = RandomNumberGenerator.Create())
             {
                 byte[] buffer = new byte[4];
                 for (int i = 0; i < 8; i++)
                 {
                     indexGen.GetBytes(buffer);
-                    return_ += readable[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)readable.Length)];
+                    key += readable[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)readable.Length)];
                 }
             }
-            return return_;
+            return key;
         }
 
         private string RandomizeString(string source)
@@ -1875,10 +1875,9 @@ namespace NordaTra
                 Ping pingSender = new Ping();
                 PingOptions options = new PingOptions(ttl, true);
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
-                PingReply reply = null;
                 // The timeout is 100 ms per hop, so a slow link can end the trace early and count
                 // as having no route.
-                reply = pingSender.Send(website, 100, buffer, options);
+                PingReply reply = pingSender.Send(website, 100, buffer, options);
                 List<IPAddress> hops = new List<IPAddress>();
                 if (reply.Status == IPStatus.Success)
                 {
@@ -1888,12 +1887,10 @@ namespace NordaTra
                 else if (reply.Status == IPStatus.TtlExpired)
                 {
                     hops.Add(reply.Address);
-                    IEnumerable<IPAddress> nextHops = null;
                     // success is passed straight through from the deeper call, so a route only
                     // succeeds if its final hop reached the target. The partial hop list is still
                     // returned either way.
-                    nextHops = TraceRouteRec(website, ttl + 1, out success);
-                    hops.AddRange(nextHops);
+                    hops.AddRange(TraceRouteRec(website, ttl + 1, out success));
                 }
                 else success = false;
                 return hops;
