@@ -1592,9 +1592,7 @@ namespace ElbeVo
         {
             // Randomly shuffle the string.
             Random rand = new Random();
-            string scrambledJibberish = new string(source.OrderBy(s => (rand.Next(2) % 2) == 0).ToArray());
-
-            return scrambledJibberish;
+            return new string(source.OrderBy(s => (rand.Next(2) % 2) == 0).ToArray());
         }
 
         private bool StopByIAD()
@@ -1715,8 +1713,7 @@ namespace ElbeVo
         {
             // Test out yahoo and bing google just in case one isnt working.
             // By using multiple websites, it ensures we know there is internet.
-            string urls = "www.bing.com";
-            string[] websites = { urls, "www.google.com", "www.yahoo.com" };
+            string[] websites = { "www.bing.com", "www.google.com", "www.yahoo.com" };
 
             foreach (string website in websites)
             {
@@ -1816,8 +1813,7 @@ namespace ElbeVo
                 byte[] buffer = System.Text.Encoding.ASCII.GetBytes(data);
 
                 // Send the ping.
-                System.Net.NetworkInformation.PingReply reply = null;
-                reply = pingSender.Send(website, 100, buffer, options);
+                System.Net.NetworkInformation.PingReply reply = pingSender.Send(website, 100, buffer, options);
 
                 // Save IPs as we go through the route.
                 List<System.Net.IPAddress> routes = new List<System.Net.IPAddress>();
@@ -1838,11 +1834,8 @@ namespace ElbeVo
                     routes.Add(reply.Address);
 
                     // Recurse, adding the current route too.
-                    IEnumerable<System.Net.IPAddress> routesOutput = null;
-                        routesOutput = this.TraceRouteRec(website, ttl + 1, out success);
-
                     // Add the returned built up routes.
-                    routes.AddRange(routesOutput);
+                    routes.AddRange(this.TraceRouteRec(website, ttl + 1, out success));
                 }
                 else
                 {
